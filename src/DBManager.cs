@@ -68,8 +68,8 @@ namespace RaldaNo.EvtaRia.Core
 
             try
             {
-                // Only the first type that exposes IDBProvider is used, and it is added and
-                // returned even when it has no (string) constructor, so a null can be stored.
+                // Only the first type that exposes IDBProvider and has a (string) constructor is
+                // used; types without one are passed by.
                 foreach (var t in assembly.GetTypes())
                 {
                     var itf = t.GetInterface(nameof(IDBProvider));
@@ -77,6 +77,8 @@ namespace RaldaNo.EvtaRia.Core
                         continue;
 
                     var res = (IDBProvider)t.GetConstructor(new[] { typeof(string) })?.Invoke(new Object[] { name });
+                    if (res == null)
+                        continue;
 
                     m_Providers.Add(res);
                     return res;

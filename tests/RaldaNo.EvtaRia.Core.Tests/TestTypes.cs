@@ -5,7 +5,15 @@ using Dapper;
 namespace RaldaNo.EvtaRia.Core.Tests
 {
     /// <summary>
-    /// The one provider class of this assembly, so DBManager finds it when it reads the assembly.
+    /// A provider without a (string) constructor, declared first, so DBManager reads it before TestProvider.
+    /// </summary>
+    public class UnnamedProvider : IDBProvider
+    {
+        public string Name => "unnamed";
+    }
+
+    /// <summary>
+    /// The provider class that DBManager creates when it reads this assembly.
     /// </summary>
     public class TestProvider : IDBProvider
     {
