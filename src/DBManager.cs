@@ -36,10 +36,10 @@ namespace RaldaNo.EvtaRia.Core
 
         public static IDBProvider RegisterProvider(string assemblyName)
         {
-            Assembly lyr;
+            Assembly assembly;
             try
             {
-                lyr = Assembly.Load(assemblyName);
+                assembly = Assembly.Load(assemblyName);
             }
             catch (Exception ex)
             {
@@ -48,7 +48,7 @@ namespace RaldaNo.EvtaRia.Core
                 m_Log.ErrorFormat("Could not Load Assembly: {0}", assemblyName, ex);
                 throw;
             }
-            var res = RegisterProvider(assemblyName, lyr);
+            var res = RegisterProvider(assemblyName, assembly);
             if (res == null)
                 throw new Exception("Is not assembly that is implemented interface " + nameof(IDBProvider) +
                                     " in library " + assemblyName);
@@ -122,10 +122,10 @@ namespace RaldaNo.EvtaRia.Core
                                           ?? throw new Exception("Could not find BaseDirectory: " +
                                                                  AppDomain.CurrentDomain.BaseDirectory), libraryPath);
 
-            var lyr = Assembly.LoadFrom(libPath);
+            var assembly = Assembly.LoadFrom(libPath);
             // Here the caller's name, not the path, is the registry key, so the same file under
             // two names loads twice.
-            var res = RegisterProvider(name, lyr);
+            var res = RegisterProvider(name, assembly);
             if (res == null)
                 throw new Exception("Is not assembly that is implemented interface " + nameof(IDBProvider) +
                                     " in library " + libraryPath);
@@ -135,13 +135,13 @@ namespace RaldaNo.EvtaRia.Core
         public static string GetRegexResult(string text, string pattern, int groupIndex)
         {
             var regex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            var lyCollection = regex.Matches(text);
-            if (lyCollection.Count > 0)
+            var matches = regex.Matches(text);
+            if (matches.Count > 0)
             {
                 // This check lets groupIndex exceed the group count by up to two, in which case
                 // the Groups indexer returns an unsuccessful group whose Value is empty.
-                if (lyCollection[0].Groups.Count >= groupIndex - 1)
-                    return lyCollection[0].Groups[groupIndex].Value;
+                if (matches[0].Groups.Count >= groupIndex - 1)
+                    return matches[0].Groups[groupIndex].Value;
             }
             return string.Empty;
         }
