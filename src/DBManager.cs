@@ -72,8 +72,7 @@ namespace RaldaNo.EvtaRia.Core
                 // used; types without one are passed by.
                 foreach (var t in assembly.GetTypes())
                 {
-                    var itf = t.GetInterface(nameof(IDBProvider));
-                    if (itf == null)
+                    if (t.GetInterface(nameof(IDBProvider)) == null)
                         continue;
 
                     var res = (IDBProvider)t.GetConstructor(new[] { typeof(string) })?.Invoke(new Object[] { name });
@@ -103,8 +102,7 @@ namespace RaldaNo.EvtaRia.Core
                     }
                     sb.AppendLine();
                 }
-                string errorMessage = sb.ToString();
-                m_Log.Error(errorMessage);
+                m_Log.Error(sb.ToString());
             }
             catch (Exception ex)
             {
